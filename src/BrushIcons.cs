@@ -4,7 +4,7 @@ internal static class BrushIcons {
     /// Every tool not listed here, which includes Fill, gets the "filling" icon.
     /// </summary>
     public static string Key(DrawTool tool) {
-        if (tool==DrawTool.Pen) {return "pen";}
+        if (tool==DrawTool.Pencil) {return "pen";}
         if (tool==DrawTool.Line) {return "line";}
         if (tool==DrawTool.Eraser) {return "eraser";}
         if (tool==DrawTool.Rect) {return "allocation_sq";}

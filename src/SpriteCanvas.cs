@@ -391,7 +391,7 @@ public sealed class SpriteCanvas : ScrollableControl {
         StiFrame f=document.Frames[frame];
         // The axes reach at least 8px past the frame offset or past 20, with +1 for the exclusive
         // end. For example, f.X=30 gives a right edge of 39.
-        return Rectangle.FromLTRB(0, 0, Math.Max(20, f.X)+8+1, Math.Max(20, f.Y)+8+1);
+        return Rectangle.FromLTRB(0, 0, Math.Max(20, (int)f.X)+8+1, Math.Max(20, (int)f.Y)+8+1);
     }
     private void DrawAxis(Graphics g, Point origin) {
         Rectangle box=AxisBox();
@@ -434,7 +434,7 @@ public sealed class SpriteCanvas : ScrollableControl {
     private Cursor ToolCursor(bool overImage) {
         // The brush-sized outline cursor is only used for the painting tools while the pointer is
         // over the image.
-        if (overImage && (tool==DrawTool.Pen || tool==DrawTool.Line || tool==DrawTool.Eraser)) {
+        if (overImage && (tool==DrawTool.Pencil || tool==DrawTool.Line || tool==DrawTool.Eraser)) {
             return BrushIcons.ForSize((int)thickness, zoom);
         }
         return ToolCursors.For(tool);

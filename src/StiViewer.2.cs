@@ -605,7 +605,7 @@ namespace StiViewer
             }
         }
 
-        public static Font Font(float size, FontStyle style)
+        public static Font Font(float size, FontStyle style = FontStyle.Regular)
         {
             return new Font("Segoe UI", size, style);
         }
@@ -666,7 +666,7 @@ namespace StiViewer
             {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.Clear(Color.Transparent);
-                if (tool == DrawTool.Pen)
+                if (tool == DrawTool.Pencil)
                 {
                     // pen stroke with an accent tip
                     g.DrawLine(pen, 5, 21, 17, 7);
