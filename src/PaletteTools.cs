@@ -175,9 +175,11 @@ namespace StiViewer
         }
         private static Cursor CursorFrom(Bitmap bmp, int hx, int hy)
         {
-            // Mask rows are 1 bit per pixel, padded to a 4-byte boundary; a 32-pixel width gives 4
-            // bytes per row.
-            int w = bmp.Width, h = bmp.Height, header = 40, xorStride = w * 4, maskStride = ((w + 31) / 32) * 4;
+            // The image width is the bitmap's rounded up to a multiple of 8, since Mono's X11
+            // cursor loader fails on other widths; the added columns are transparent. A 10-pixel
+            // bitmap is written 16 wide. Mask rows are 1 bit per pixel, padded to a 4-byte
+            // boundary; a 32-pixel width gives 4 bytes per row.
+            int w = (bmp.Width + 7) / 8 * 8, h = bmp.Height, header = 40, xorStride = w * 4, maskStride = ((w + 31) / 32) * 4;
             int xorSize = xorStride * h, maskSize = maskStride * h, imageSize = header + xorSize + maskSize;
             // Builds an in-memory .cur file: a 6-byte header (type 2 for cursor, one image), then
             // a 16-byte directory entry with width, height, hotspot, image size and offset. Width
@@ -197,7 +199,7 @@ namespace StiViewer
             {
                 // Alpha of 128 or more counts as opaque, and opaque pixels become pure white or
                 // black by their red channel.
-                Color c = bmp.GetPixel(x,y); bool on = c.A >= 128; byte v = (byte)(c.R > 160 ? 255 : 0);
+                Color c = x < bmp.Width ? bmp.GetPixel(x,y) : Color.Transparent; bool on = c.A >= 128; byte v = (byte)(c.R > 160 ? 255 : 0);
                 data[p++] = on ? v : (byte)0; data[p++] = on ? v : (byte)0; data[p++] = on ? v : (byte)0; data[p++] = on ? (byte)255 : (byte)0;
                 // Transparent pixels get their AND mask bit set, most significant bit first in
                 // each byte.
