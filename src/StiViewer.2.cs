@@ -42,9 +42,11 @@ namespace StiViewer
             one.Dirty = true;
             one.Original = null;
 
-            using (Bitmap image = source.Render(index, hideZero))
-            using (MemoryStream png = new MemoryStream())
-            using (MemoryStream native = new MemoryStream(one.Serialize()))
+            // The bitmap and the streams are not disposed: once on the clipboard they belong to
+            // it, and Mono reads them only when the data is asked for.
+            Bitmap image = source.Render(index, hideZero);
+            MemoryStream png = new MemoryStream();
+            MemoryStream native = new MemoryStream(one.Serialize());
             {
                 // Rewinds the PNG stream so readers start at its first byte.
                 image.Save(png, ImageFormat.Png);
@@ -56,8 +58,7 @@ namespace StiViewer
                 // well.
                 data.SetData(DataFormats.Bitmap, true, image);
                 // copy true keeps the data after this program exits. It retries 5 times, 60 ms
-                // apart, while another process holds the clipboard, and the data is placed before
-                // the streams are disposed.
+                // apart, while another process holds the clipboard.
                 Clipboard.SetDataObject(data, true, 5, 60);
             }
         }
