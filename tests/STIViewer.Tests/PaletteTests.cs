@@ -9,7 +9,6 @@ namespace StiViewer.Tests
     /// <summary>J12: palette files in and out, and the files that are refused.</summary>
     public class PaletteTests
     {
-        static string Write(string name, byte[] data) { return Sti.Write(name, data); }
         static string Text(string name, string text) { return Sti.Write(name, Encoding.UTF8.GetBytes(text)); }
         static string Lines(int count, System.Func<int, string> line) { return string.Join("\n", Enumerable.Range(0, count).Select(line)); }
 
@@ -35,7 +34,7 @@ namespace StiViewer.Tests
             Assert.Equal(Color.FromArgb(255, 128, 0).ToArgb(), PaletteIO.Load(Text("b.txt", Lines(256, i => "#FF8000"))).First().ToArgb());
             byte[] counted = new byte[772];
             counted[768] = 1;
-            Assert.Equal(256, PaletteIO.Load(Write("c.act", counted)).Length);
+            Assert.Equal(256, PaletteIO.Load(Sti.Write("c.act", counted)).Length);
         }
 
         [Fact]
@@ -47,9 +46,9 @@ namespace StiViewer.Tests
             act[769] = 16;
             foreach (string path in new[]
             {
-                Write("short.stp", new byte[767]),
-                Write("bad.col", col),
-                Write("sixteen.act", act),
+                Sti.Write("short.stp", new byte[767]),
+                Sti.Write("bad.col", col),
+                Sti.Write("sixteen.act", act),
                 Text("few.txt", Lines(255, i => "1 2 3")),
                 Text("many.txt", Lines(257, i => "1 2 3")),
                 Text("range.txt", Lines(256, i => "1 2 256")),
