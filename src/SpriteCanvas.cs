@@ -377,8 +377,8 @@ public sealed class SpriteCanvas : ScrollableControl {
         if (document==null) {return false;}
         Rectangle dest=ImageRect();
         StiFrame f=document.Frames[frame];
-        int ix=(int)((mouse.X-dest.X)/(double)zoom);
-        int iy=(int)((mouse.Y-dest.Y)/(double)zoom);
+        int ix=(int)Math.Floor((mouse.X-dest.X)/(double)zoom);
+        int iy=(int)Math.Floor((mouse.Y-dest.Y)/(double)zoom);
         // Without clamping, points off the frame report false. With clamping, they snap to the
         // nearest edge pixel.
         if (!clamp && (ix<0 || iy<0 || ix>=f.Width || iy>=f.Height)) {return false;}

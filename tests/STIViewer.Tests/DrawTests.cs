@@ -24,6 +24,9 @@ namespace StiViewer.Tests
                 StiFrame frame = form.Session.Document.Frames[0];
                 Assert.True(Enumerable.Range(2, 5).All(x => Ui.At(frame, x, 2) == 9) && Ui.At(frame, 7, 2) == 5);
                 Assert.Equal("Карандаш", form.Session.UndoName);
+                // A press one screen pixel left of the image paints nothing.
+                Ui.Drag(canvas, new Point(-1, 4));
+                Assert.True(Ui.Clear(form.Session.Document.Frames[0], 0, 4));
 
                 form.Palette.Selected = 20;
                 Use(form, DrawTool.Fill);
