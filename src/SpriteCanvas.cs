@@ -147,10 +147,11 @@ public sealed class SpriteCanvas : ScrollableControl {
     private int Scaled(int value) {return (int)Math.Round(value*(double)zoom, MidpointRounding.AwayFromZero);}
     private int ScaledSize(int value) {return Math.Max(1, Scaled(value));}
     private Point Origin() {
-        // Centres the focus box with at least 48px of margin. The returned point is where offset
-        // (0,0) lands, which is why the scaled focus.X and focus.Y are subtracted.
-        int left=Math.Max(48, (ClientSize.Width-ScaledSize(focus.Width))/2);
-        int top=Math.Max(48, (ClientSize.Height-ScaledSize(focus.Height))/2);
+        // Centres the focus box with at least 48px of margin left of and above the world box. The
+        // returned point is where offset (0,0) lands, which is why the scaled focus.X and focus.Y
+        // are subtracted.
+        int left=Math.Max(48+Scaled(focus.X-world.X), (ClientSize.Width-ScaledSize(focus.Width))/2);
+        int top=Math.Max(48+Scaled(focus.Y-world.Y), (ClientSize.Height-ScaledSize(focus.Height))/2);
         return new Point(left+AutoScrollPosition.X-Scaled(focus.X), top+AutoScrollPosition.Y-Scaled(focus.Y));
     }
     internal Rectangle PlacedRect() {return document==null ? Rectangle.Empty : ImageRect();}

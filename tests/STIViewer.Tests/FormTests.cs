@@ -126,6 +126,13 @@ namespace StiViewer.Tests
                 Ui.All<RadioButton>(form).First(r => r.Text == "Оси").Checked = true;
                 Assert.False(form.Canvas.GuideTile);
                 Assert.False(form.Session.Modified);
+
+                // At 8× the axes from offset 0 reach far left of and above the frame, yet start inside the view.
+                form.OpenPath(Sti.Write("FAR.sti", Sti.Indexed(null, Sti.Solid(4, 4, 5, 200, 100))));
+                form.OffsetsPreview.Checked = true;
+                Ui.All<RadioButton>(form).First(r => r.Text == "8×").Checked = true;
+                Rectangle placed = form.Canvas.PlacedRect();
+                Assert.True(placed.X - 8 * 200 >= 0 && placed.Y - 8 * 100 >= 0);
             }
         }
 
