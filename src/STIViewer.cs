@@ -501,7 +501,7 @@ public sealed class StiDocument {
         Bitmap src = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
         try {
         // SourceCopy keeps the source alpha instead of blending it onto the empty bitmap.
-        using (Graphics g = Graphics.FromImage(src)) { g.CompositingMode = CompositingMode.SourceCopy; g.DrawImageUnscaled(image, 0, 0); }
+        using (Graphics g = Graphics.FromImage(src)) { g.CompositingMode = CompositingMode.SourceCopy; g.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height)); }
         BitmapData data = src.LockBits(new Rectangle(0, 0, src.Width, src.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
         int[] argb = new int[count];
         try { for (int row = 0; row < src.Height; row++) Marshal.Copy(IntPtr.Add(data.Scan0, row * data.Stride), argb, row * src.Width, src.Width); }
