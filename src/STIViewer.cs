@@ -29,8 +29,8 @@ internal static class Program {
         Application.SetCompatibleTextRenderingDefault(false);
         if (args.Length > 2 && args[0] == "--about-shot") return SelfTest.AboutShot(args[1], args[2]);
         if (args.Length > 3 && args[0] == "--theme-shot") return SelfTest.ThemeShots(args[1], args[2], args[3]);
-        if (args.Length > 0 && args[0] == "--self-test") return SelfTest.Run(args[1], args[2]);
-        if (args.Length > 0 && args[0] == "--ui-test") return SelfTest.RunUi(args[1], args[2]);
+        if (args.Length > 2 && args[0] == "--self-test") return SelfTest.Run(args[1], args[2]);
+        if (args.Length > 2 && args[0] == "--ui-test") return SelfTest.RunUi(args[1], args[2]);
         // Exception mode must be set before any form is created. The test modes above exit before
         // this point.
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
