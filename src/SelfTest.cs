@@ -423,7 +423,7 @@ namespace StiViewer {
             Icon icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             if (icon == null) return 2;
             using (Bitmap kit = AboutForm.LoadPicture()) {
-                if (kit == null || kit.Width != 64) return 3;
+                if (kit == null || kit.Width != 64) { icon.Dispose(); return 3; }
             }
             using (Bitmap bmp = new Bitmap(240, 80)) {
                 using (Graphics graphics = Graphics.FromImage(bmp)) {
@@ -462,6 +462,7 @@ namespace StiViewer {
             } finally {
                 Theme.Light = old;
                 Theme.Use(old);
+                icon.Dispose();
             }
             return 0;
         }
