@@ -1255,6 +1255,11 @@ namespace StiViewer
                 Canvas.DeleteSelection();
                 return true;
             }
+            // The edit shortcuts edit the text while a number field or text box has focus.
+            if ((ActiveControl is NumericUpDown || ActiveControl is TextBoxBase) && (keyData == (Keys.Control | Keys.Z) ||
+                keyData == (Keys.Control | Keys.C) || keyData == (Keys.Control | Keys.V) ||
+                keyData == (Keys.Control | Keys.Shift | Keys.Left) || keyData == (Keys.Control | Keys.Shift | Keys.Right)))
+                return false;
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
