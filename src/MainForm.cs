@@ -95,16 +95,16 @@ namespace StiViewer
 
             var top = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty, Padding = new Padding(14, 3, 10, 3), BackColor = Theme.Panel };
             chrome.Add(top);
-            var logHost = new FlowLayoutPanel
+            var themeHost = new FlowLayoutPanel
             {
                 Dock = DockStyle.Right, Width = 236, FlowDirection = FlowDirection.LeftToRight, WrapContents = false,
                 BackColor = Theme.Panel, Padding = new Padding(0, 12, 4, 0), Margin = Padding.Empty
             };
-            chrome.Add(logHost);
+            chrome.Add(themeHost);
             darkChoice = ThemeChoice("Тёмная", false);
             lightChoice = ThemeChoice("Светлая", true);
             var themeLabel = Theme.Label("Тема", 46); themeLabel.Margin = new Padding(3, 8, 0, 0);
-            logHost.Controls.AddRange(new Control[] { themeLabel, darkChoice, lightChoice });
+            themeHost.Controls.AddRange(new Control[] { themeLabel, darkChoice, lightChoice });
 
             var titleArea = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Panel };
             chrome.Add(titleArea);
@@ -112,7 +112,7 @@ namespace StiViewer
             fileTitle.Font = Theme.Font(12, FontStyle.Bold); fileTitle.AutoEllipsis = true;
             fileDetails.Dock = DockStyle.Top; fileDetails.Height = 23; fileDetails.AutoEllipsis = true;
             titleArea.Controls.Add(fileDetails); titleArea.Controls.Add(fileTitle);
-            top.Controls.Add(titleArea); top.Controls.Add(logHost);
+            top.Controls.Add(titleArea); top.Controls.Add(themeHost);
             top.Controls.Add(logo);
             layout.Controls.Add(top, 0, 1);
 
@@ -655,9 +655,9 @@ namespace StiViewer
             content.Controls.Add(colorButtons);
             SwapButton.Width = 288;
             content.Controls.Add(SwapButton);
-            var fileTitle = Theme.Label("ФАЙЛ ПАЛИТРЫ", 288);
-            fileTitle.Margin = new Padding(3, 12, 3, 0);
-            content.Controls.Add(fileTitle);
+            var fileHeading = Theme.Label("ФАЙЛ ПАЛИТРЫ", 288);
+            fileHeading.Margin = new Padding(3, 12, 3, 0);
+            content.Controls.Add(fileHeading);
             palLoad.Width = palSave.Width = 140;
             var paletteFile = SideRow(300, 40);
             paletteFile.Controls.AddRange(new Control[] { palLoad, palSave });
@@ -854,11 +854,11 @@ namespace StiViewer
                 Control target = ControlAt(Owner, Control.MousePosition);
                 if (target == null)
                     return false;
-                bool sidebar = BelongsTo(target, Owner.FrameNumber);
+                bool frameNumber = BelongsTo(target, Owner.FrameNumber);
                 bool canvas = BelongsTo(target, Owner.Canvas);
                 // Over the canvas the wheel changes frames only when there are two or more frames.
                 // With one frame the message passes through and the canvas scrolls as usual.
-                if (!sidebar && (!canvas || Owner.Session.Document.Frames.Count <= 1))
+                if (!frameNumber && (!canvas || Owner.Session.Document.Frames.Count <= 1))
                     return false;
                 // Adds the signed wheel delta from the high word of WParam. The cast to short
                 // keeps the sign of downward turns. Partial deltas from fine-grained wheels build

@@ -44,10 +44,10 @@ namespace StiViewer
             }
             // ACT of 772 bytes is 768 color bytes plus a 4-byte tail. Only the count in its first
             // two bytes is checked; the last two are ignored.
-            bool actCountedEmpty = extension == ".act" && data.Length == 772;
-            if (data.Length - offset != 768 && !actCountedEmpty)
+            bool actWithCount = extension == ".act" && data.Length == 772;
+            if (data.Length - offset != 768 && !actWithCount)
                 throw new InvalidDataException("Ожидаются 256 цветов RGB (768 байт), COL с заголовком или ACT.");
-            if (actCountedEmpty)
+            if (actWithCount)
             {
                 // Example: bytes 0x01 0x00 give 256. A count of 0 is treated as a full table.
                 int count = (data[768] << 8) | data[769]; // ACT count is big-endian

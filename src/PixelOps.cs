@@ -104,9 +104,9 @@ namespace StiViewer
                 for (int x = area.Left; x < area.Right; x++)
                 {
                     if (!Inside(area, oval, x, y)) continue;
-                    int to_x = x + dx, to_y = y + dy;
-                    if (to_x < 0 || to_y < 0 || to_x >= width || to_y >= height) continue;
-                    int from = y * width + x, to = to_y * width + to_x;
+                    int toX = x + dx, toY = y + dy;
+                    if (toX < 0 || toY < 0 || toX >= width || toY >= height) continue;
+                    int from = y * width + x, to = toY * width + toX;
                     if (doc.Indexed) pixels[to] = sourcePixels[from];
                     else { pixels[to * 2] = sourcePixels[from * 2]; pixels[to * 2 + 1] = sourcePixels[from * 2 + 1]; }
                     transparent[to] = sourceTransparent[from];

@@ -393,8 +393,8 @@ namespace StiViewer {
             doc.Dirty = true;
             StiDocument again = StiDocument.Parse(doc.Serialize());
             // The stroke's start pixel is checked after the write and re-read.
-            int i2 = y * f.Width + x;
-            if (again.Frames[0].Pixels[i2] != px[i2] || again.Frames[0].Transparent[i2] != tr[i2]) {
+            int start = y * f.Width + x;
+            if (again.Frames[0].Pixels[start] != px[start] || again.Frames[0].Transparent[start] != tr[start]) {
                 throw new InvalidDataException("Штрих не сохранился в STI.");
             }
             // 16-битный кадр из RGB-файла: штрих заменяет пиксель, ластик должен его очистить.
@@ -422,8 +422,8 @@ namespace StiViewer {
         public static int AboutShot(string shot, string iconShot) {
             Icon icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             if (icon == null) return 2;
-            using (Bitmap kit = AboutForm.LoadPicture()) {
-                if (kit == null || kit.Width != 64) { icon.Dispose(); return 3; }
+            using (Bitmap picture = AboutForm.LoadPicture()) {
+                if (picture == null || picture.Width != 64) { icon.Dispose(); return 3; }
             }
             using (Bitmap bmp = new Bitmap(240, 80)) {
                 using (Graphics graphics = Graphics.FromImage(bmp)) {
