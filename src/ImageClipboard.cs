@@ -42,20 +42,18 @@ namespace StiViewer
             Bitmap image = source.Render(index, hideZero);
             MemoryStream png = new MemoryStream();
             MemoryStream native = new MemoryStream(one.Serialize());
-            {
-                // Rewinds the PNG stream so readers start at its first byte.
-                image.Save(png, ImageFormat.Png);
-                png.Position = 0;
-                DataObject data = new DataObject();
-                data.SetData(FrameFormat, false, native);
-                data.SetData("PNG", false, png);
-                // autoConvert true lets the system offer this bitmap in other image formats as
-                // well.
-                data.SetData(DataFormats.Bitmap, true, image);
-                // copy true keeps the data after this program exits. It retries 5 times, 60 ms
-                // apart, while another process holds the clipboard.
-                Clipboard.SetDataObject(data, true, 5, 60);
-            }
+            // Rewinds the PNG stream so readers start at its first byte.
+            image.Save(png, ImageFormat.Png);
+            png.Position = 0;
+            DataObject data = new DataObject();
+            data.SetData(FrameFormat, false, native);
+            data.SetData("PNG", false, png);
+            // autoConvert true lets the system offer this bitmap in other image formats as
+            // well.
+            data.SetData(DataFormats.Bitmap, true, image);
+            // copy true keeps the data after this program exits. It retries 5 times, 60 ms
+            // apart, while another process holds the clipboard.
+            Clipboard.SetDataObject(data, true, 5, 60);
         }
 
         /// <summary>

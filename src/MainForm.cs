@@ -155,9 +155,8 @@ namespace StiViewer
             viewbar.WrapContents = false; viewbar.Height = 42;
             viewHost.Controls.Add(viewbar);
             viewScroll = new HScrollBar { Dock = DockStyle.Bottom, Height = SystemInformation.HorizontalScrollBarHeight, Visible = false };
-            layoutView = LayoutView;
-            viewHost.Resize += (sender, ignored) => layoutView();
-            viewbar.Layout += (sender, ignored) => layoutView();
+            viewHost.Resize += (sender, ignored) => LayoutView();
+            viewbar.Layout += (sender, ignored) => LayoutView();
             viewScroll.Scroll += (sender, e) => viewbar.Left = -viewScroll.Value;
             HideZero.Appearance = Appearance.Button; HideZero.Checked = true; HideZero.Text = "Цвет № 0 скрыт";
             HideZero.Width = 188; HideZero.Height = 30; HideZero.Margin = new Padding(3);
@@ -313,7 +312,6 @@ namespace StiViewer
         readonly FlowLayoutPanel viewbar;
         readonly HScrollBar viewScroll;
         bool layingOutView;
-        readonly Action layoutView;
 
         void LayoutView()
         {

@@ -435,7 +435,7 @@ namespace StiViewer {
                         }
                         x += size + 12;
                     }
-                    bmp.Save(iconShot, System.Drawing.Imaging.ImageFormat.Png);
+                    bmp.Save(iconShot, ImageFormat.Png);
                 }
             }
             // The current theme is restored in the finally even if a screenshot fails.
@@ -454,7 +454,7 @@ namespace StiViewer {
                         dialog.Refresh();
                         using (Bitmap bmp = new Bitmap(dialog.Width, dialog.Height)) {
                             dialog.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
-                            bmp.Save(light ? shot.Replace(".png", "-light.png") : shot.Replace(".png", "-dark.png"), System.Drawing.Imaging.ImageFormat.Png);
+                            bmp.Save(light ? shot.Replace(".png", "-light.png") : shot.Replace(".png", "-dark.png"), ImageFormat.Png);
                         }
                         dialog.Close();
                     }
@@ -480,14 +480,14 @@ namespace StiViewer {
                 form.Refresh();
                 using (Bitmap bmp = new Bitmap(form.Width, form.Height)) {
                     form.DrawToBitmap(bmp, new Rectangle(0, 0, form.Width, form.Height));
-                    bmp.Save(darkShot, System.Drawing.Imaging.ImageFormat.Png);
+                    bmp.Save(darkShot, ImageFormat.Png);
                 }
                 form.UseTheme(true);
                 Application.DoEvents();
                 form.Refresh();
                 using (Bitmap bmp = new Bitmap(form.Width, form.Height)) {
                     form.DrawToBitmap(bmp, new Rectangle(0, 0, form.Width, form.Height));
-                    bmp.Save(lightShot, System.Drawing.Imaging.ImageFormat.Png);
+                    bmp.Save(lightShot, ImageFormat.Png);
                 }
                 form.UseTheme(false);
                 form.Close();
@@ -619,7 +619,7 @@ namespace StiViewer {
             try {
                 using (Bitmap bmp = new Bitmap(form.Width, form.Height)) {
                     form.DrawToBitmap(bmp, new Rectangle(0, 0, form.Width, form.Height));
-                    bmp.Save(shot, System.Drawing.Imaging.ImageFormat.Png);
+                    bmp.Save(shot, ImageFormat.Png);
                 }
             } catch (Exception ex) {
                 File.WriteAllText(shot + ".error.txt", ex.ToString(), new UTF8Encoding(false));
