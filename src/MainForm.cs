@@ -18,8 +18,8 @@ namespace StiViewer
         internal readonly SpriteCanvas Canvas = new SpriteCanvas();
         internal readonly PaletteGrid Palette = new PaletteGrid();
         internal readonly FrameStrip Strip = new FrameStrip();
-        internal readonly NumericUpDown FrameNumber = Theme.Number(0, 0, 0, 76), OffsetX = Theme.Number(-32768, 32767, 0, 76),
-            OffsetY = Theme.Number(-32768, 32767, 0, 76), Fps = Theme.Number(1, 60, 10, 52);
+        internal readonly NumericUpDown FrameNumber = Theme.Number(0, 0, 0, 76), OffsetX = Theme.Number(short.MinValue, short.MaxValue, 0, 76),
+            OffsetY = Theme.Number(short.MinValue, short.MaxValue, 0, 76), Fps = Theme.Number(1, 60, 10, 52);
         internal readonly NumericUpDown Red = Theme.Number(0, 255, 255, 60), Green = Theme.Number(0, 255, 255, 60), Blue = Theme.Number(0, 255, 255, 60);
         internal readonly ComboBox Directions = new ComboBox();
         internal readonly CheckBox HideZero = new CheckBox(), CurrentDirection = new CheckBox(),
@@ -1022,7 +1022,7 @@ namespace StiViewer
         {
             if (Session.Document == null || !Session.Document.Indexed) return;
             Stop();
-            using (var dialog = new OpenFileDialog { Filter = "Все палитры|*.stp;*.col;*.act;*.txt;*.pal|STP — RGB 256|*.stp|COL — Autodesk Animator Pro|*.col|ACT — Adobe Color Table|*.act|Текст — RGB / HEX / JASC|*.txt;*.pal", Title = "Загрузить палитру" })
+            using (var dialog = new OpenFileDialog { Filter = PaletteIO.Filter, Title = "Загрузить палитру" })
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                     Safe(() =>
                     {
@@ -1036,7 +1036,7 @@ namespace StiViewer
         {
             if (Session.Document == null || !Session.Document.Indexed) return;
             Stop();
-            using (var dialog = new SaveFileDialog { Filter = "STP — RGB 256|*.stp|COL — Autodesk Animator Pro|*.col|ACT — Adobe Color Table|*.act|Текст — RGB|*.txt", DefaultExt = "stp", AddExtension = true, FileName = Path.GetFileNameWithoutExtension(Session.PathName), Title = "Сохранить палитру" })
+            using (var dialog = new SaveFileDialog { Filter = PaletteIO.SaveFilter, DefaultExt = "stp", AddExtension = true, FileName = Path.GetFileNameWithoutExtension(Session.PathName), Title = "Сохранить палитру" })
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                     Safe(() => { PaletteIO.Save(dialog.FileName, Session.Document.Palette); UpdateStatus("Палитра сохранена: " + dialog.FileName); });
         }

@@ -412,7 +412,7 @@ public sealed class StiDocument {
     /// explicit this way.
     /// </summary>
     public void Insert(int current, bool after, StiFrame frame) {
-        Need(CanInsert && Frames.Count < 65535, "В этот STI нельзя добавить кадр: формат или служебные данные не допускают вставку.");
+        Need(CanInsert && Frames.Count < ushort.MaxValue, "В этот STI нельзя добавить кадр: формат или служебные данные не допускают вставку.");
         int at = current + (after ? 1 : 0);
         List<AnimationGroup> groups = Groups();
         AnimationGroup g = groups.Find(delegate(AnimationGroup item) { return current >= item.Start && current < item.Start + item.Count; });
@@ -495,7 +495,7 @@ public sealed class StiDocument {
 
     public StiFrame Import(Bitmap image, short x, short y) {
         int count = PixelCount(image.Width, image.Height);
-        Need(image.Width <= 65535 && image.Height <= 65535, "Размер картинки превышает поле STI.");
+        Need(image.Width <= ushort.MaxValue && image.Height <= ushort.MaxValue, "Размер картинки превышает поле STI.");
         StiFrame f = new StiFrame { Width = image.Width, Height = image.Height, X = x, Y = y,
             Pixels = new byte[count * (Depth / 8)], Transparent = new byte[count], Changed = true };
         Bitmap src = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
