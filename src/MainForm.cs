@@ -12,8 +12,6 @@ namespace StiViewer
     /// </summary>
     public sealed class MainForm : Form
     {
-        readonly string initialPath;
-
         internal readonly EditorSession Session = new EditorSession();
         internal readonly SpriteCanvas Canvas = new SpriteCanvas();
         internal readonly PaletteGrid Palette = new PaletteGrid();
@@ -65,7 +63,6 @@ namespace StiViewer
 
         public MainForm(string initialPath)
         {
-            this.initialPath = initialPath;
             Text = "STI Viewer — Jagged Alliance 2";
             Name = "MainForm";
             StartPosition = FormStartPosition.CenterScreen;
